@@ -10,7 +10,7 @@ public class RuleEntity : Entity<Guid>
     /// <summary>
     /// Stored as a PostgreSQL text array.
     /// </summary>
-    public string[] AffectedTests { get; set; }
+    public string[]? AffectedTests { get; set; }
 
     public bool IsActive { get; set; }
 }

@@ -23,7 +23,7 @@ public class TestInstrumentEntity : IHasCreationTime, ISoftDelete
 
     public float? LinearityMax { get; set; }
 
-    public string FlagsCheck { get; set; }
+    public string? FlagsCheck { get; set; }
 
     public DateTime CreationTime { get; set; }
 
