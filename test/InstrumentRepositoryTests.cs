@@ -72,6 +72,7 @@ public class InstrumentRepositoryTests : AutovalidationTestBase
             Assert.Equal("H", (await Repository.GetTestInstrumentEntityByGlabTestIdAndGlabInstrumentIdAsync(10, 20)).FlagsCheck);
             Assert.Null(await Repository.GetTestInstrumentEntityByGlabTestIdAndGlabInstrumentIdAsync(10, 22));
             await Repository.UpdateTestInstrumentEntity(_cobas.Id, _glucose.Id, false, null, false, null, 9, null);
+            Assert.Null(await Repository.UpdateTestInstrumentEntity(_cobas.Id, _glutamate.Id, true, null, null, null, null, null));
         }
 
         using (var unitOfWork = BeginUnitOfWork())
@@ -82,7 +83,7 @@ public class InstrumentRepositoryTests : AutovalidationTestBase
     }
 
     [Fact]
-    public async Task Deleted_link_is_gone_and_deleting_it_again_still_succeeds()
+    public async Task Deleted_link_is_gone_and_deleting_it_again_or_a_link_never_made_still_succeeds()
     {
         await SeedCobasWithGlucoseAndUreaAsync();
 
@@ -97,6 +98,7 @@ public class InstrumentRepositoryTests : AutovalidationTestBase
         using (var unitOfWork = BeginUnitOfWork())
         {
             Assert.True(await Repository.DeleteTestInstrumentAsync(_cobas.Id, _glucose.Id));
+            Assert.True(await Repository.DeleteTestInstrumentAsync(_cobas.Id, _glutamate.Id));
         }
     }
 

@@ -136,9 +136,13 @@ namespace gardenor.lims.autovalidation.CustomRepositories
                     // links already marked deleted.
                     using (scope.ServiceProvider.GetRequiredService<IDataFilter>().Disable<ISoftDelete>())
                     {
-                        // The row is read untracked. Remove then attaches it and marks it deleted.
+                        // The row is read untracked. Remove then attaches it and marks it deleted;
+                        // with no such link there is nothing to remove.
                         var testInstrumentEntity = await testInstrumentDbSet.AsNoTracking().FirstOrDefaultAsync(x => x.InstrumentId == instrumentId && x.TestId == testId).ConfigureAwait(false);
-                        testInstrumentDbSet.Remove(testInstrumentEntity);
+                        if (testInstrumentEntity != null)
+                        {
+                            testInstrumentDbSet.Remove(testInstrumentEntity);
+                        }
                         await dbContext.SaveChangesAsync().ConfigureAwait(false);
                         await uow.CompleteAsync().ConfigureAwait(false);
                     }
@@ -219,6 +223,11 @@ namespace gardenor.lims.autovalidation.CustomRepositories
             var testInstrumentDbSet = dbContext.Set<TestInstrumentEntity>();
             // The query is tracked, so the assignments below are picked up by SaveChangesAsync.
             var testInstrumentEntity = await testInstrumentDbSet.FirstOrDefaultAsync(x => x.InstrumentId == instrumentId && x.TestId == testId).ConfigureAwait(false);
+            // With no stored link there is nothing to update, and null is returned.
+            if (testInstrumentEntity == null)
+            {
+                return null;
+            }
 
             // Every field is overwritten, including with null values. Callers must pass the
             // current values for anything they do not mean to change.
