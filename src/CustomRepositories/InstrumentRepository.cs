@@ -45,9 +45,8 @@ namespace gardenor.lims.autovalidation.CustomRepositories
             {
                 return query.OrderBy(Sorting);
             }
-            // With no sorting, the newest links come first. This cast requires every
-            // TestInstrumentEntity to implement IHasCreationTime.
-            return query.OrderByDescending(e => ((IHasCreationTime)e).CreationTime);
+            // With no sorting, the newest links come first.
+            return query.OrderByDescending(e => e.CreationTime);
         }
 
         protected virtual IQueryable<TestInstrumentEntity> ApplyTestInstrumentPaging(IQueryable<TestInstrumentEntity> query, int? Skip, int? Take = 10)
@@ -93,8 +92,7 @@ namespace gardenor.lims.autovalidation.CustomRepositories
             var instrumentDbSet = (await GetDbContextAsync().ConfigureAwait(false)).Set<InstrumentEntity>();
 
             // The entity is untracked, so changing it here does not persist anything.
-            var instrumentEntity = await instrumentDbSet.AsNoTracking().FirstOrDefaultAsync(x => x.GlabInstrumentId == glabInstrumentId).ConfigureAwait(false);
-            return (instrumentEntity != null) ? instrumentEntity : null;
+            return await instrumentDbSet.AsNoTracking().FirstOrDefaultAsync(x => x.GlabInstrumentId == glabInstrumentId).ConfigureAwait(false);
         }
 
         public async Task<TestInstrumentEntity> GetTestInstrumentEntityByGlabTestIdAndGlabInstrumentIdAsync(int glabInstrumentId, int glabTestId)
@@ -109,16 +107,13 @@ namespace gardenor.lims.autovalidation.CustomRepositories
                 .FirstOrDefaultAsync().ConfigureAwait(false);
             var testId = await testDbSet.AsNoTracking().Where(x => x.GlabTestId == glabTestId).Select(o => o.Id)
                 .FirstOrDefaultAsync().ConfigureAwait(false);
-            var testInstrumentEntity = await dbContext.Set<TestInstrumentEntity>().AsNoTracking().FirstOrDefaultAsync(x => x.TestId == testId && x.InstrumentId == instrumentId).ConfigureAwait(false);
-
-            return (testInstrumentEntity != null) ? testInstrumentEntity : null;
+            return await dbContext.Set<TestInstrumentEntity>().AsNoTracking().FirstOrDefaultAsync(x => x.TestId == testId && x.InstrumentId == instrumentId).ConfigureAwait(false);
         }
 
         public async Task<bool> IsExistTestInstrument(Guid instrumentId, Guid TestId)
         {
             // Returns true if the instrument already has a link to this test.
-            var testInstrumentEntity = await (await GetTestInstrumentEntitiesQueryableAsNoTrackingAsync(instrumentId).ConfigureAwait(false)).AnyAsync(o => o.TestId == TestId).ConfigureAwait(false);
-            return testInstrumentEntity;
+            return await (await GetTestInstrumentEntitiesQueryableAsNoTrackingAsync(instrumentId).ConfigureAwait(false)).AnyAsync(o => o.TestId == TestId).ConfigureAwait(false);
         }
 
         public async Task<bool> DeleteTestInstrumentAsync(Guid instrumentId, Guid testId)
@@ -188,8 +183,7 @@ namespace gardenor.lims.autovalidation.CustomRepositories
         {
             if (!propertySelectors.IsNullOrEmpty())
             {
-                Expression<Func<InstrumentEntity, object>>[] array = propertySelectors;
-                foreach (var propertySelector in array)
+                foreach (var propertySelector in propertySelectors)
                 {
                     query = query.Include(propertySelector);
                 }
@@ -247,8 +241,7 @@ namespace gardenor.lims.autovalidation.CustomRepositories
         public virtual async Task<InstrumentEntity> UpdateAsync(InstrumentEntity updatedEntity)
         {
             // autoSave is false, so the change is written when the surrounding unit of work saves.
-            InstrumentEntity result = await base.UpdateAsync(updatedEntity, autoSave: false).ConfigureAwait(continueOnCapturedContext: false);
-            return result;
+            return await base.UpdateAsync(updatedEntity, autoSave: false).ConfigureAwait(false);
         }
     }
 }
